@@ -6,39 +6,45 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Threading;
 using Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversion;
 using Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversion.DynamicInvocation;
 
 namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversion {
+    internal static class NativeImportHelper {
+        public const string KERNEL32 = "kernel32";
+    }
+
+    internal struct HINSTANCE__ {
+    }
+
     internal unsafe class Module1 {
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
         public static extern void* LocalFree(void* hMem);
 
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
         public static extern int FreeLibrary(HINSTANCE__* hLibModule);
 
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
         public static extern HINSTANCE__* LoadLibraryW(char* lpLibFileName);
 
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
+        public static extern void* GetProcAddress(HINSTANCE__* hModule, sbyte* lpProcName);
+
+        [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+        [SuppressUnmanagedCodeSecurity]
         public static extern int SetDllDirectoryW(char* lpPathName);
 
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
         public static extern uint GetLastError();
 
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
-        [MethodImpl(MethodImplOptions.Unmanaged)]
         public static extern uint FormatMessageW(uint dwFlags, void* lpSource, uint dwMessageId, uint dwLanguageId, char* lpBuffer, uint nSize, sbyte** Arguments);
 
         internal static uint FormatMessage(uint dwFlags, void* lpSource, uint dwMessageId, uint dwLanguageId, char* lpBuffer, uint nSize, sbyte** Arguments) {
@@ -48,6 +54,13 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
 
     namespace DynamicInvocation
     {
+        internal class LibraryUnloadException :  Exception
+        {
+            public LibraryUnloadException(string message) : base(message)
+            {
+            }
+        }
+
         [AttributeUsage(AttributeTargets.Method)]
         internal class DynamicInvocationAttribute :  Attribute
         {
@@ -113,6 +126,38 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
             }
         }
 
+        internal unsafe partial class ProcAddress
+        {
+            private void* m_procAddress;
+
+            public ProcAddress(void* procAddress, string procAddressName)
+            {
+                m_procAddress = procAddress;
+                m_procAddressName = procAddressName;
+                m_referenceCount = 1;
+            }
+
+            public ProcAddress(ProcAddress procAddress)
+            {
+                m_procAddress = procAddress.m_procAddress;
+                m_procAddressName = procAddress.m_procAddressName;
+                m_referenceCount = procAddress.m_referenceCount;
+                Interlocked.Increment(ref Unsafe.Unbox<int>(m_referenceCount));
+            }
+
+            public void* Address
+            {
+                get
+                {
+                    return m_procAddress;
+                }
+            }
+
+            private void OnDisposing() {
+                Interlocked.Decrement(ref Unsafe.Unbox<int>(m_referenceCount));
+            }
+        }
+
         internal unsafe class Library :  IDisposable
         {
             private FileInfo m_library;
@@ -120,6 +165,12 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
             private HINSTANCE__* m_handle;
 
             private readonly Dictionary<string, ProcAddress> m_Addresses;
+
+            private const uint FORMAT_MESSAGE_ALLOCATE_BUFFER = 0x100;
+
+            private const uint FORMAT_MESSAGE_IGNORE_INSERTS = 0x200;
+
+            private const uint FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
 
             private HINSTANCE__* Handle 
             {
@@ -181,6 +232,67 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                 get 
                 {
                     return (m_handle != null);
+                }
+            }
+
+            private static string GetLastErrorMessage() {
+                uint tmpError = Module1.GetLastError();
+                char* tmpBuffer = null;
+                Module1.FormatMessage(FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, null, tmpError, 0, (char*)&tmpBuffer, 0, null);
+                string tmpMessage = new string(tmpBuffer);
+                Module1.LocalFree(tmpBuffer);
+                return tmpMessage;
+            }
+
+            public void Load() {
+                if (m_handle == null)
+                {
+                    fixed (char* tmpDirectory = LibraryDirectory.FullName)
+                    {
+                        if (Module1.SetDllDirectoryW(tmpDirectory) == 0)
+                        {
+                            throw new FileLoadException(GetLastErrorMessage(), m_library.FullName);
+                        }
+                    }
+                    fixed (char* tmpLibName = LibraryName)
+                    {
+                        m_handle = Module1.LoadLibraryW(tmpLibName);
+                    }
+                    if (m_handle == null)
+                    {
+                        throw new FileLoadException(GetLastErrorMessage(), m_library.FullName);
+                    }
+                }
+            }
+
+            public ProcAddress GetProcAddress(string procAddressName) {
+                if (string.IsNullOrEmpty(procAddressName))
+                {
+                    throw new ArgumentNullException("procAddressName");
+                }
+                HINSTANCE__* tmpHandle = Handle;
+                lock (m_Addresses)
+                {
+                    ProcAddress tmpProcAddress;
+                    if (!m_Addresses.TryGetValue(procAddressName, out tmpProcAddress))
+                    {
+                        IntPtr tmpName = Marshal.StringToHGlobalAnsi(procAddressName);
+                        try
+                        {
+                            void* tmpAddress = Module1.GetProcAddress(tmpHandle, (sbyte*)tmpName);
+                            if (tmpAddress == null)
+                            {
+                                throw new EntryPointNotFoundException(GetLastErrorMessage());
+                            }
+                            tmpProcAddress = new ProcAddress(tmpAddress, procAddressName);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(tmpName);
+                        }
+                        m_Addresses.Add(procAddressName, tmpProcAddress);
+                    }
+                    return new ProcAddress(tmpProcAddress);
                 }
             }
 
