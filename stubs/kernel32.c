@@ -4,6 +4,7 @@
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -71,13 +72,9 @@ void *LoadLibraryW(const uint16_t *name) {
         fail(ERROR_FILENAME_EXCED_RANGE, strerror(ENAMETOOLONG));
         return NULL;
     }
-    if (dll_directory[0] && strchr(file, '/') == NULL) {
-        strcpy(path, dll_directory);
-        strcat(strcat(path, "/"), file);
-    } else {
-        strcpy(path, file);
-    }
-    void *handle = dlopen(path, RTLD_NOW | RTLD_LOCAL);
+    int in_directory = dll_directory[0] && strchr(file, '/') == NULL;
+    if (in_directory) snprintf(path, sizeof path, "%s/%s", dll_directory, file);
+    void *handle = dlopen(in_directory ? path : file, RTLD_NOW | RTLD_LOCAL);
     if (handle == NULL) fail(ERROR_MOD_NOT_FOUND, dlerror());
     return handle;
 }
