@@ -1,4 +1,3 @@
-#pragma warning disable 0626
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
