@@ -17,7 +17,7 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
     internal struct HINSTANCE__ {
     }
 
-    internal unsafe class Module1 {
+    internal unsafe class NativeMethods {
         [DllImport(NativeImportHelper.KERNEL32, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
         [SuppressUnmanagedCodeSecurity]
         public static extern void* LocalFree(void* hMem);
@@ -235,11 +235,11 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
             }
 
             private static string GetLastErrorMessage() {
-                uint tmpError = Module1.GetLastError();
+                uint tmpError = NativeMethods.GetLastError();
                 char* tmpBuffer = null;
-                Module1.FormatMessage(FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, null, tmpError, 0, (char*)&tmpBuffer, 0, null);
+                NativeMethods.FormatMessage(FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, null, tmpError, 0, (char*)&tmpBuffer, 0, null);
                 string tmpMessage = new string(tmpBuffer);
-                Module1.LocalFree(tmpBuffer);
+                NativeMethods.LocalFree(tmpBuffer);
                 return tmpMessage;
             }
 
@@ -248,14 +248,14 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                 {
                     fixed (char* tmpDirectory = LibraryDirectory.FullName)
                     {
-                        if (Module1.SetDllDirectoryW(tmpDirectory) == 0)
+                        if (NativeMethods.SetDllDirectoryW(tmpDirectory) == 0)
                         {
                             throw new FileLoadException(GetLastErrorMessage(), m_library.FullName);
                         }
                     }
                     fixed (char* tmpLibName = LibraryName)
                     {
-                        m_handle = Module1.LoadLibraryW(tmpLibName);
+                        m_handle = NativeMethods.LoadLibraryW(tmpLibName);
                     }
                     if (m_handle == null)
                     {
@@ -278,7 +278,7 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                         IntPtr tmpName = Marshal.StringToHGlobalAnsi(procAddressName);
                         try
                         {
-                            void* tmpAddress = Module1.GetProcAddress(tmpHandle, (sbyte*)tmpName);
+                            void* tmpAddress = NativeMethods.GetProcAddress(tmpHandle, (sbyte*)tmpName);
                             if (tmpAddress == null)
                             {
                                 throw new EntryPointNotFoundException(GetLastErrorMessage());
@@ -310,7 +310,7 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                             throw new LibraryUnloadException(tmpMessage);
                         }
                     }
-                    Module1.FreeLibrary(m_handle);
+                    NativeMethods.FreeLibrary(m_handle);
                     m_handle = null;
                     m_Addresses.Clear();
                 }
