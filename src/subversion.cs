@@ -112,8 +112,8 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                 }
             }
 
-            protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p) {
-                if (p)
+            protected virtual void Dispose(bool disposing) {
+                if (disposing)
                 {
                     OnDisposing();
                 }
@@ -203,7 +203,7 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                 m_handle = null;
             }
 
-            private void __disposing() {
+            private void OnDisposing() {
                 if (m_handle != null) {
                     Unload();
                 }
@@ -227,7 +227,6 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
 
             public bool IsLoaded 
             {
-                [return: MarshalAs(UnmanagedType.U1)]
                 get 
                 {
                     return (m_handle != null);
@@ -316,10 +315,10 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
                 }
             }
 
-            protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p) {
-                if (p)
+            protected virtual void Dispose(bool disposing) {
+                if (disposing)
                 {
-                    __disposing();
+                    OnDisposing();
                 }
             }
 
