@@ -297,10 +297,8 @@ namespace Microsoft.TeamFoundation.Migration.SubversionAdapter.Interop.Subversio
             public void Unload() {
                 if (m_handle != null)
                 {
-                    ProcAddress tmpProcAddress;
-                    foreach (ProcAddress item_loopVariable0 in m_Addresses.Values)
+                    foreach (ProcAddress tmpProcAddress in m_Addresses.Values)
                     {
-                        tmpProcAddress = item_loopVariable0;
                         if (tmpProcAddress.References > 1)
                         {
                             string tmpLibName = m_library.Name;
